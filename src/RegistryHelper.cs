@@ -15,7 +15,7 @@ namespace ProviderInstaller
 
         public static bool write_installer_reg(string productVersion)
         {
-            return true;
+            return set_registry_value(Registry.LocalMachine, regiskey_path, "ProductVersion", productVersion);
         }
 
         public static bool delete_installer_reg()
