@@ -11,11 +11,11 @@ namespace ProviderInstaller
 
         private static string NFC_LOGIN_MODULE_NAME = "NFPCredentialProvider";
         private static Guid NFC_MODULE_GUID = new Guid("20089F9F-0DED-4DA8-A5BA-5BD5103DF696");
-        private static string regiskey_path = @"SOFTWARE\BRIVERIA\BRIVERIA NFC LOGON";
+        private static string installer_key_path = @"SOFTWARE\BRIVERIA\BRIVERIA NFC LOGON";
 
         public static bool write_installer_reg(string productVersion)
         {
-            return set_registry_value(Registry.LocalMachine, regiskey_path, "ProductVersion", productVersion);
+            return set_registry_value(Registry.LocalMachine, installer_key_path, "ProductVersion", productVersion);
         }
 
         public static bool delete_installer_reg()
@@ -24,7 +24,7 @@ namespace ProviderInstaller
             RegistryKey localmachine = Registry.LocalMachine;
             try
             {
-                localmachine.DeleteSubKey(regiskey_path);
+                localmachine.DeleteSubKey(installer_key_path);
                 localmachine.Close();
             }
             catch
