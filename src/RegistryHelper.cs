@@ -54,11 +54,11 @@ namespace ProviderInstaller
 
             if (set_registry_value(Registry.LocalMachine, subkey, "", NFC_LOGIN_MODULE_NAME))
             {
-                string s = @"CLSID\{" + NFC_MODULE_GUID.ToString() + "}";
-                if (set_registry_value(Registry.ClassesRoot, s, "", NFC_LOGIN_MODULE_NAME))
+                string clsidSubkey = @"CLSID\{" + NFC_MODULE_GUID.ToString() + "}";
+                if (set_registry_value(Registry.ClassesRoot, clsidSubkey, "", NFC_LOGIN_MODULE_NAME))
                 {
-                    string s2 = @"CLSID\{" + NFC_MODULE_GUID.ToString() + @"}\InprocServer32";
-                    if (set_registry_value(Registry.ClassesRoot, s2, "", NFC_LOGIN_MODULE_NAME + ".dll") && set_registry_value(Registry.ClassesRoot, s2, "ThreadingModel", "Apartment"))
+                    string inprocServerSubkey = @"CLSID\{" + NFC_MODULE_GUID.ToString() + @"}\InprocServer32";
+                    if (set_registry_value(Registry.ClassesRoot, inprocServerSubkey, "", NFC_LOGIN_MODULE_NAME + ".dll") && set_registry_value(Registry.ClassesRoot, inprocServerSubkey, "ThreadingModel", "Apartment"))
                     {
                         success = true;
                     }
