@@ -67,12 +67,10 @@ namespace ProviderInstaller
 
                 System.Text.RegularExpressions.Match m = regEx.Match(args[0]);
 
-                {
-                    string productVersion = m.Groups[version_].Value;
-                    RegistryHelper.write_installer_reg(productVersion);
+                string productVersion = m.Groups[version_].Value;
+                RegistryHelper.write_installer_reg(productVersion);
 
-                    System.Threading.Thread.Sleep(3 * 1000);
-                }
+                System.Threading.Thread.Sleep(3 * 1000);
             }
             else if (1 == args.Length)
             {
